@@ -2,6 +2,12 @@ using System.Diagnostics;
 
 namespace WelviLin.Desktop.Core;
 
+/// <summary>Starts a classified uninstall command.</summary>
+public interface IUninstallLauncher
+{
+    void Launch(LaunchCommand command);
+}
+
 /// <summary>
 /// <see cref="IUninstallLauncher"/> over <see cref="Process"/>: asks
 /// Windows to start the registered program (UAC prompt included) and
