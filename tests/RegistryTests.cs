@@ -74,4 +74,20 @@ public sealed class RegistryTests : IDisposable
             report.Entries);
         Assert.Contains("Oversized startup registry entries were excluded.", report.Notes);
     }
+
+    [Fact]
+    public async Task SnapshotReadsTheProcessorNameDrivesAndUnknownMemory()
+    {
+        UseRegistry(new() { [@"LocalMachine\HARDWARE\DESCRIPTION\System\CentralProcessor\0"] = new() { ["ProcessorNameString"] = "  Test CPU @ 2.0GHz " } });
+
+        var snapshot = await SystemSnapshot.CaptureAsync();
+
+        Assert.Equal("Test CPU @ 2.0GHz", snapshot.ProcessorName);
+        Assert.Equal(Environment.ProcessorCount, snapshot.LogicalProcessorCount);
+        var root = Assert.Single(snapshot.Drives, d => d.Name == Path.GetPathRoot(Environment.CurrentDirectory));
+        Assert.True(root.TotalBytes >= root.FreeBytes);
+        Assert.Null(snapshot.PhysicalMemoryBytes);
+        Assert.Null(snapshot.AvailableMemoryBytes);
+        Assert.Contains("Memory amounts could not be read.", snapshot.Notes);
+    }
 }
