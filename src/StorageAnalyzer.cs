@@ -16,16 +16,7 @@ public static class StorageAnalyzer
         {
             // Accepts 1 to 1,000,000 entries; the shorter overload uses 500,000.
             if (maximumEntries is < 1 or > 1_000_000) throw new ArgumentOutOfRangeException(nameof(maximumEntries));
-            ArgumentException.ThrowIfNullOrWhiteSpace(folder);
-            folder = Path.GetFullPath(folder);
-            // UNC paths and mapped network drives are both refused.
-            if (folder.StartsWith(@"\\", StringComparison.Ordinal) ||
-                new DriveInfo(Path.GetPathRoot(folder)!).DriveType == DriveType.Network)
-                throw new IOException("Choose a regular local folder. Network folders are excluded.");
-            if (!Directory.Exists(folder))
-                throw new DirectoryNotFoundException("Choose an existing folder.");
-            if (!HasNoLinkedAncestors(folder))
-                throw new IOException("Choose a regular folder with no linked ancestors.");
+            folder = CheckFolder(folder);
             var groups = new List<StorageTally>();
             var files = new StorageTally("Files directly in this folder", folder);
             var queue = new Stack<(string Path, StorageTally? Group)>();
@@ -87,13 +78,29 @@ public static class StorageAnalyzer
             return new StorageResult(folder, result, skipped, capped || skipped > 0);
         }, token);
 
+    /// <summary>Returns the full path of a regular local folder; refuses any other.</summary>
+    internal static string CheckFolder(string folder)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(folder);
+        folder = Path.GetFullPath(folder);
+        // UNC paths and mapped network drives are both refused.
+        if (folder.StartsWith(@"\\", StringComparison.Ordinal) ||
+            new DriveInfo(Path.GetPathRoot(folder)!).DriveType == DriveType.Network)
+            throw new IOException("Choose a regular local folder. Network folders are excluded.");
+        if (!Directory.Exists(folder))
+            throw new DirectoryNotFoundException("Choose an existing folder.");
+        if (!HasNoLinkedAncestors(folder))
+            throw new IOException("Choose a regular folder with no linked ancestors.");
+        return folder;
+    }
+
     static void Ignore(StorageTally? group, ref int skipped) { skipped++; if (group is not null) group.Skipped++; }
-    static bool IsAccessError(Exception error) => error is IOException or UnauthorizedAccessException or SecurityException;
+    internal static bool IsAccessError(Exception error) => error is IOException or UnauthorizedAccessException or SecurityException;
     /// <summary>
     /// Walks from the path up to its root and fails on the first reparse point; an access error
     /// here propagates to the caller.
     /// </summary>
-    static bool HasNoLinkedAncestors(string path)
+    internal static bool HasNoLinkedAncestors(string path)
     {
         var current = path;
         while (!string.IsNullOrEmpty(current))
