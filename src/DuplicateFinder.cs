@@ -81,7 +81,7 @@ public static class DuplicateFinder
                     progress?.Report(new(search.FilesVisited, hashed, bytes, "Hashing"));
                 }
             }
-            if (overBudget) notes.Add($"Hashing stopped at the {options.MaxBytesToHash:N0}-byte limit. Some duplicates may be missing.");
+            if (overBudget) notes.Add($"Some files were left unhashed to stay within the {options.MaxBytesToHash:N0}-byte limit. Some duplicates may be missing.");
             var groups = hashes.GroupBy(h => (h.File.SizeBytes, h.Hash)).Where(g => g.Count() > 1)
                 .Select(g => new DuplicateGroup(g.Key.Hash, g.Key.SizeBytes, g.Select(h => h.File).OrderBy(f => f.FullPath, StringComparer.OrdinalIgnoreCase).ToArray()))
                 .OrderByDescending(g => g.RedundantBytes).ThenBy(g => g.Sha256, StringComparer.Ordinal).ToArray();
