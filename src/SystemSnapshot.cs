@@ -37,7 +37,7 @@ public sealed record SystemSnapshot(
             using var cpu = baseKey.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
             processor = (cpu?.GetValue("ProcessorNameString") as string)?.Trim() ?? "";
         }
-        catch (Exception ex) when (IsReadError(ex)) { }
+        catch (Exception ex) when (StorageAnalyzer.IsAccessError(ex)) { }
         if (processor.Length == 0) { processor = "Unknown processor"; notes.Add("The processor name could not be read."); }
         ulong? physical = null, available = null;
         var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
@@ -50,13 +50,11 @@ public sealed record SystemSnapshot(
             token.ThrowIfCancellationRequested();
             // Only ready, fixed local drives are listed; network drives are left out.
             try { if (drive.IsReady && drive.DriveType == DriveType.Fixed) drives.Add(new(drive.Name, drive.DriveFormat, drive.TotalSize, drive.TotalFreeSpace)); }
-            catch (Exception ex) when (IsReadError(ex)) { notes.Add($"Drive {drive.Name} could not be read."); }
+            catch (Exception ex) when (StorageAnalyzer.IsAccessError(ex)) { notes.Add($"Drive {drive.Name} could not be read."); }
         }
         return new SystemSnapshot(DateTime.UtcNow, RuntimeInformation.OSDescription, processor, RuntimeInformation.OSArchitecture.ToString(), Environment.ProcessorCount, physical, available,
             TimeSpan.FromMilliseconds(Environment.TickCount64), drives.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToArray(), notes);
     }, token);
-
-    private static bool IsReadError(Exception ex) => ex is IOException or UnauthorizedAccessException or System.Security.SecurityException;
 
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
