@@ -126,7 +126,7 @@ public static class DuplicateFinder
                         files.Add(new(info.FullName, Path.GetRelativePath(root, info.FullName), info.Length, info.LastWriteTimeUtc));
                     }
                     catch (Exception ex) when (StorageAnalyzer.IsAccessError(ex)) { skipped++; }
-                    if (seen % 200 == 0) progress?.Report(new(visited, 0, 0, "Scanning"));
+                    finally { if (seen % 200 == 0) progress?.Report(new(visited, 0, 0, "Scanning")); }
                 }
             }
             catch (Exception ex) when (StorageAnalyzer.IsAccessError(ex)) { skipped++; }

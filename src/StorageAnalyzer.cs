@@ -63,7 +63,7 @@ public static class StorageAnalyzer
                         catch (Exception error) when (IsAccessError(error)) { Ignore(current.Group, ref skipped); }
                         // Reports every 200 entries, e.g. 1000 scanned gives five reports before
                         // the final one.
-                        if (seen % 200 == 0) progress?.Report(seen);
+                        finally { if (seen % 200 == 0) progress?.Report(seen); }
                     }
                 }
                 catch (Exception error) when (IsAccessError(error)) { Ignore(current.Group, ref skipped); }

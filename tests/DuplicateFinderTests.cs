@@ -64,4 +64,15 @@ public sealed class DuplicateFinderTests : IDisposable
     [Fact]
     public async Task AMissingRootIsRefused() =>
         await Assert.ThrowsAsync<DirectoryNotFoundException>(() => DuplicateFinder.SearchFilesAsync(Path.Combine(_folder, "missing"), new(), null, CancellationToken.None));
+
+    [Fact]
+    public async Task ReportsEvery200EntriesEvenWhenTheEntryIsALink()
+    {
+        for (var i = 0; i < 200; i++) File.CreateSymbolicLink(Path.Combine(_folder, $"link{i}"), _folder);
+        var progress = new Recorder<FileScanProgress>();
+
+        await DuplicateFinder.SearchFilesAsync(_folder, new(), progress, CancellationToken.None);
+
+        Assert.Equal(2, progress.Reports.Count);
+    }
 }

@@ -41,4 +41,22 @@ public sealed class StorageAnalyzerTests : IDisposable
         Assert.True(result.Partial);
         Assert.Equal(3, result.Entries.Single().FileCount);
     }
+
+    [Fact]
+    public async Task ReportsEvery200EntriesEvenWhenTheEntryIsALink()
+    {
+        for (var i = 0; i < 200; i++) File.CreateSymbolicLink(Path.Combine(_folder, $"link{i}"), _folder);
+        var progress = new Recorder<int>();
+
+        await StorageAnalyzer.AnalyzeAsync(_folder, progress, CancellationToken.None);
+
+        Assert.Equal([200, 200], progress.Reports);
+    }
+}
+
+/// <summary>Keeps each report as it is made, unlike Progress, which posts it later.</summary>
+internal sealed class Recorder<T> : IProgress<T>
+{
+    public List<T> Reports { get; } = [];
+    public void Report(T value) => Reports.Add(value);
 }
