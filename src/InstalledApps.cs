@@ -42,13 +42,13 @@ public static class InstalledApps
                 catch (Exception ex) when (IsRegistryAccessError(ex)) { incomplete = true; messages.Add($"Some {hive} {view} entries could not be read."); }
             }
         }
-        if (token.IsCancellationRequested) messages.Add("Inventory cancelled. The list contains only registrations already read.");
         // Duplicates across hives or views collapse by case-insensitive name, version, command and
         // scope. Which duplicate's Id survives depends on enumeration order: LocalMachine 64-bit
         // comes first.
         var distinct = apps.DistinctBy(a => (a.Name.ToUpperInvariant(), a.Version.ToUpperInvariant(), a.UninstallCommand.ToUpperInvariant(), a.PerMachine)).OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
         // The generic message is added only when no per-view message already explains the gap.
         if (incomplete && messages.Count == 0) messages.Add("Some registrations could not be read. The inventory may be incomplete.");
+        if (token.IsCancellationRequested) messages.Add("Inventory cancelled. The list contains only registrations already read.");
         // A cancelled read is always reported as partial, even when no access error occurred.
         return new(distinct, unreadable, messages) { Cancelled = token.IsCancellationRequested, Partial = token.IsCancellationRequested || incomplete };
     }
