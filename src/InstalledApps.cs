@@ -28,13 +28,13 @@ public static class InstalledApps
                         if (token.IsCancellationRequested) break;
                         try
                         {
-                            using var key = uninstall.OpenSubKey(name); string S(string n) => key?.GetValue(n)?.ToString()?.Trim() ?? "";
+                            using var key = uninstall.OpenSubKey(name); string Text(string n) => key?.GetValue(n)?.ToString()?.Trim() ?? "";
                             if (key is null) { unreadable++; continue; }
-                            var releaseType = S("ReleaseType");
+                            var releaseType = Text("ReleaseType");
                             // The Id joins hive, view and subkey name, so the same subkey seen
                             // through both views gets distinct Ids. Entries without a DisplayName
                             // count as unreadable.
-                            if (TryCreate(new(hive + "/" + view + "/" + name, S("DisplayName"), S("Publisher"), S("DisplayVersion"), S("UninstallString"), hive == RegistryHive.LocalMachine, S("SystemComponent") == "1", S("ParentKeyName").Length > 0 || S("ParentDisplayName").Length > 0 || releaseType.Contains("update", StringComparison.OrdinalIgnoreCase) || releaseType.Contains("hotfix", StringComparison.OrdinalIgnoreCase) || releaseType.Contains("service pack", StringComparison.OrdinalIgnoreCase)) { EstimatedSizeBytes = ReadEstimatedBytes(key.GetValue("EstimatedSize")), InstallDate = ParseInstallDate(S("InstallDate")), InstallLocation = NormalizeLocation(S("InstallLocation")), WindowsInstaller = S("WindowsInstaller") == "1" }, out var app)) apps.Add(app); else unreadable++;
+                            if (TryCreate(new(hive + "/" + view + "/" + name, Text("DisplayName"), Text("Publisher"), Text("DisplayVersion"), Text("UninstallString"), hive == RegistryHive.LocalMachine, Text("SystemComponent") == "1", Text("ParentKeyName").Length > 0 || Text("ParentDisplayName").Length > 0 || releaseType.Contains("update", StringComparison.OrdinalIgnoreCase) || releaseType.Contains("hotfix", StringComparison.OrdinalIgnoreCase) || releaseType.Contains("service pack", StringComparison.OrdinalIgnoreCase)) { EstimatedSizeBytes = ReadEstimatedBytes(key.GetValue("EstimatedSize")), InstallDate = ParseInstallDate(Text("InstallDate")), InstallLocation = NormalizeLocation(Text("InstallLocation")), WindowsInstaller = Text("WindowsInstaller") == "1" }, out var app)) apps.Add(app); else unreadable++;
                         }
                         catch (Exception ex) when (IsRegistryAccessError(ex)) { unreadable++; incomplete = true; }
                     }

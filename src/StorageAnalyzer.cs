@@ -18,12 +18,12 @@ public static class StorageAnalyzer
             folder = CheckFolder(folder);
             var groups = new List<StorageTally>();
             var files = new StorageTally("Files directly in this folder", folder);
-            var queue = new Stack<(string Path, StorageTally? Group)>();
-            queue.Push((folder, null));
+            var pending = new Stack<(string Path, StorageTally? Group)>();
+            pending.Push((folder, null));
             var seen = 0;
             var skipped = 0;
             var capped = false;
-            while (!capped && queue.TryPop(out var current))
+            while (!capped && pending.TryPop(out var current))
             {
                 token.ThrowIfCancellationRequested();
                 try
@@ -50,7 +50,7 @@ public static class StorageAnalyzer
                                 // deeper folders add to the group they inherit.
                                 var group = current.Group ?? new StorageTally(Path.GetFileName(item), item);
                                 if (current.Group is null) groups.Add(group);
-                                queue.Push((item, group));
+                                pending.Push((item, group));
                             }
                             else
                             {
