@@ -139,7 +139,7 @@ public sealed partial class CleanupEngine {
         var ordered = files.OrderByDescending(x => x.Bytes).ThenBy(x => x.Path, StringComparer.OrdinalIgnoreCase).ToArray();
         // Any skipped source or unreadable entry also marks the scan partial, not only the entry
         // limit or cancellation.
-        return new(ordered, skipped, notes) { Visited = visited, Partial = (partial || token.IsCancellationRequested || sourceSkips > 0) || hasAccessError, Cancelled = token.IsCancellationRequested, SkippedLocked = locked, SkippedRecent = recent, SkippedSources = sourceSkips, Duration = clock.Elapsed };
+        return new(ordered, skipped, notes) { Visited = visited, Partial = partial || token.IsCancellationRequested || sourceSkips > 0 || hasAccessError, Cancelled = token.IsCancellationRequested, SkippedLocked = locked, SkippedRecent = recent, SkippedSources = sourceSkips, Duration = clock.Elapsed };
     }
     public async Task<CleanupResult> RecycleAsync(IEnumerable<CleanupCandidate> selected, IFileRecycler recycler, IProgress<int>? progress, CancellationToken token) {
         ArgumentNullException.ThrowIfNull(selected); ArgumentNullException.ThrowIfNull(recycler);

@@ -13,7 +13,7 @@ public sealed record CleanupScanOptions
     /// Files modified within this span are left alone; the default keeps anything touched in the
     /// last seven days.
     /// </summary>
-    public TimeSpan MinimumAge { get; init; } = TimeSpan.FromDays(7);
+    public TimeSpan MinimumAge { get; init; } = CleanupEngine.MinimumAge;
     /// <summary>
     /// Upper bound on entries gathered in one scan.
     /// </summary>
